@@ -10,7 +10,7 @@ using Xunit;
 public class UpdaterTests {
   static readonly string Dir = AppContext.BaseDirectory, Result = Path.Combine(Dir, "update-result.txt");
 
-  static string Manifest(string keyId = "thelovebird-release-1", int padding = 0) {
+  static string Manifest(string keyId, int padding) {
     var folder = Directory.CreateTempSubdirectory().FullName;
     var record = "{\"schema\":1,\"version\":\"1.2.4\",\"channel\":\"stable\",\"platform\":\"windows-x64\",\"sha256\":\"" + new string('0', 64) + "\",\"size\":1}";
     var path = Path.Combine(folder, "manifest.json");
@@ -40,11 +40,11 @@ public class UpdaterTests {
   }
 
   [Fact]
-  public void VerifyJobRefusesManifestNotSignedByReleaseKey() => AssertFails("Invalid update signature.", Verify(Manifest()));
+  public void VerifyJobRefusesManifestNotSignedByReleaseKey() => AssertFails("Invalid update signature.", Verify(Manifest("thelovebird-release-1", 0)));
 
   [Fact]
   public void ApplyJobRefusesManifestAndShowsWarning() {
-    var m = Manifest();
+    var m = Manifest("thelovebird-release-1", 0);
     var args = Verify(m)[..6];
     using var p = Start([.. args, "--app", Path.Combine(Path.GetDirectoryName(m), "app.exe"), "--pid", "999999"]);
     try {
@@ -56,11 +56,11 @@ public class UpdaterTests {
   }
 
   [Theory]
-  [InlineData("Manifest too large.")]
-  [InlineData("Unknown signing key.")]
-  [InlineData("Missing argument.")]
-  public void ChecksBeforeSignature(string reason) {
-    var args = Verify(Manifest(reason == "Unknown signing key." ? "another-key" : "thelovebird-release-1", reason == "Manifest too large." ? 128 * 1024 : 0));
-    AssertFails(reason, reason == "Missing argument." ? [.. args, "--current"] : args);
+  [InlineData("thelovebird-release-1", 128 * 1024, false, "Manifest too large.")]
+  [InlineData("another-key", 0, false, "Unknown signing key.")]
+  [InlineData("thelovebird-release-1", 0, true, "Missing argument.")]
+  public void ChecksBeforeSignature(string keyId, int padding, bool flagWithoutValue, string reason) {
+    var args = Verify(Manifest(keyId, padding));
+    AssertFails(reason, flagWithoutValue ? [.. args, "--current"] : args);
   }
 }
