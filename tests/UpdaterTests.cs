@@ -45,7 +45,7 @@ public class UpdaterTests {
   [Fact]
   public void ApplyJobRefusesManifestAndShowsWarning() {
     var m = Manifest("thelovebird-release-1", 0);
-    var args = Verify(m)[..6];
+    var args = Verify(m)[..^1]; // the same arguments without --verify-only
     using var p = Start([.. args, "--app", Path.Combine(Path.GetDirectoryName(m), "app.exe"), "--pid", "999999"]);
     try {
       for (int i = 0; i < 600 && !File.Exists(Result); i++) Thread.Sleep(100);
